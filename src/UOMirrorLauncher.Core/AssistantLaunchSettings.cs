@@ -59,7 +59,7 @@ internal static class AssistantLaunchSettings
         JsonObject? settings = null;
         if (File.Exists(seedPath))
         {
-            await using var stream = File.OpenRead(seedPath);
+            using var stream = File.OpenRead(seedPath);
             settings = await JsonSerializer.DeserializeAsync<JsonObject>(stream);
         }
         settings ??= [];
@@ -85,7 +85,7 @@ internal static class AssistantLaunchSettings
         var temporaryPath = settingsPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            await using (var stream = File.Create(temporaryPath))
+            using (var stream = File.Create(temporaryPath))
                 await JsonSerializer.SerializeAsync(stream, settings, new JsonSerializerOptions { WriteIndented = true });
             File.Move(temporaryPath, settingsPath, overwrite: true);
         }

@@ -12,7 +12,7 @@ internal static class ClientSettingsManager
         JsonObject? settings = null;
         if (File.Exists(settingsPath))
         {
-            await using var readStream = File.OpenRead(settingsPath);
+            using var readStream = File.OpenRead(settingsPath);
             settings = await JsonSerializer.DeserializeAsync<JsonObject>(readStream, JsonOptions).ConfigureAwait(false);
         }
         settings ??= [];
@@ -32,7 +32,7 @@ internal static class ClientSettingsManager
         var temporaryPath = settingsPath + ".launcher-new";
         try
         {
-            await using (var writeStream = new FileStream(temporaryPath, FileMode.Create, FileAccess.Write, FileShare.None))
+            using (var writeStream = new FileStream(temporaryPath, FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 await JsonSerializer.SerializeAsync(writeStream, settings, JsonOptions).ConfigureAwait(false);
                 await writeStream.FlushAsync().ConfigureAwait(false);

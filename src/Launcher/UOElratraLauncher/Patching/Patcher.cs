@@ -57,7 +57,7 @@ internal static class Patcher
                 else if (blocks is not null)
                 {
                     File.Copy(Resolve(target, file.Path), staged, true);
-                    await using var output = new FileStream(staged, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+                    using var output = new FileStream(staged, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
                     output.SetLength(file.Size);
                     foreach (var (first, last) in Ranges(file, manifest.BlockSize, blocks))
                     {
@@ -69,7 +69,7 @@ internal static class Patcher
                             response.Content.Headers.ContentLength != last - first + 1)
                             throw new InvalidDataException("The download server did not return the requested part of a file.");
                         output.Position = first;
-                        await using var input = await response.Content.ReadAsStreamAsync(cancellation).ConfigureAwait(false);
+                        using var input = await response.Content.ReadAsStreamAsync(cancellation).ConfigureAwait(false);
                         await Copy(input, output, Copied, cancellation).ConfigureAwait(false);
                     }
                 }
@@ -98,6 +98,15 @@ internal static class Patcher
         finally { if (Directory.Exists(staging)) Directory.Delete(staging, true); }
     }
 
+    /// <summary>Downloads the patch manifest and checks it against its pinned SHA-256.</summary>
+    public static async Task<PatchManifest> LoadManifestAsync(HttpClient http, string url, string sha256, CancellationToken cancellation)
+    {
+        var bytes = await http.GetByteArrayAsync(url, cancellation).ConfigureAwait(false);
+        if (!Convert.ToHexString(SHA256.HashData(bytes)).Equals(sha256, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException("The update's file list failed its SHA-256 integrity check. Retry the update.");
+        return JsonSerializer.Deserialize<PatchManifest>(bytes, Json) ?? throw new InvalidDataException("The update's file list is empty.");
+    }
+
     /// <summary>Downloads and verifies one manifest file.</summary>
     public static async Task DownloadAsync(HttpClient http, PatchManifest manifest, PatchFile file,
         string path, CancellationToken cancellation)
@@ -114,9 +123,9 @@ internal static class Patcher
         using var response = await http.GetAsync(manifest.ObjectsUrl + file.Sha256.ToLowerInvariant(),
             HttpCompletionOption.ResponseHeadersRead, cancellation).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
-        await using var body = await response.Content.ReadAsStreamAsync(cancellation).ConfigureAwait(false);
-        await using var input = manifest.Encoding == "gzip" ? new GZipStream(body, CompressionMode.Decompress) : body;
-        await using var output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+        using var body = await response.Content.ReadAsStreamAsync(cancellation).ConfigureAwait(false);
+        using var input = manifest.Encoding == "gzip" ? new GZipStream(body, CompressionMode.Decompress) : body;
+        using var output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
         await Copy(input, output, copied, cancellation).ConfigureAwait(false);
     }
 
@@ -182,7 +191,7 @@ internal static class Patcher
 
     private static async Task<string> Hash(string path, CancellationToken cancellation)
     {
-        await using var file = File.OpenRead(path);
+        using var file = File.OpenRead(path);
         return Convert.ToHexString(await SHA256.HashDataAsync(file, cancellation).ConfigureAwait(false));
     }
 
