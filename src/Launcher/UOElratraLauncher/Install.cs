@@ -13,7 +13,7 @@ internal static class Installer
 {
     public static LauncherState LoadState(string installDirectory)
     {
-        var path = Path.Combine(installDirectory, "launcher-state.json");
+        var path = StatePath(installDirectory);
         return File.Exists(path) ? JsonSerializer.Deserialize<LauncherState>(File.ReadAllText(path)) ?? new() : new();
     }
 
@@ -34,8 +34,10 @@ internal static class Installer
         }
     }
 
+    private static string StatePath(string installDirectory) => Path.Combine(installDirectory, "launcher-state.json");
+
     private static void SaveState(string installDirectory, LauncherState state) =>
-        File.WriteAllText(Path.Combine(installDirectory, "launcher-state.json"), JsonSerializer.Serialize(state));
+        File.WriteAllText(StatePath(installDirectory), JsonSerializer.Serialize(state));
 
     private static async Task UpdatePartAsync(HttpClient http, string target, string filesUrl, string filesSha256, string archiveUrl, string archiveSha256, string? installedVersion, Func<string, ExistingFileUpdateAction>? existingFilePolicy, IProgress<InstallProgress> progress, CancellationToken cancellation)
     {
