@@ -17,7 +17,7 @@ internal static class ArchiveInstaller
         var target = fullTarget.TrimEnd(Path.DirectorySeparatorChar);
         RejectReparseParents(Path.GetPathRoot(target)!, target);
         var transaction = target + ".elratra-update";
-        var commitDIRECTORY = Path.Combine(transaction, "journal.jsonl");
+        var journalPath = Path.Combine(transaction, "journal.jsonl");
         Directory.CreateDirectory(target);
         Recover(target, transaction);
         Directory.CreateDirectory(transaction);
@@ -88,7 +88,7 @@ internal static class ArchiveInstaller
                     File.Copy(destination, backupPath, overwrite: true);
                 }
                 // Persist intent before touching the client folder, so an interrupted setup can be rolled back safely.
-                using (var journal = new FileStream(commitDIRECTORY, FileMode.Append, FileAccess.Write, FileShare.Read))
+                using (var journal = new FileStream(journalPath, FileMode.Append, FileAccess.Write, FileShare.Read))
                 {
                     var record = JsonSerializer.SerializeToUtf8Bytes(new JournalEntry(relative, existed));
                     journal.Write(record);
